@@ -329,10 +329,7 @@ public static class ObjectSearch
         }
         if (wSum < 1e-6)
             return seed;
-        var result = seed;
-        result.X = (int)Math.Round(wx / wSum);
-        result.Y = (int)Math.Round(wy / wSum);
-        return result;
+        return seed with { X = (int)Math.Round(wx / wSum), Y = (int)Math.Round(wy / wSum) };
     }
 
     private static List<ObjectHit> CollectHits(

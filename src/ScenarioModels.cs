@@ -41,7 +41,9 @@ public enum ScenarioStepType
     TextFromArray,
     TapExit,
     WindowCompact,
-    WindowWork
+    WindowWork,
+    SwitchPage,
+    FollowSitePath
 }
 
 public enum OperatorKind

@@ -275,3 +275,10 @@ public sealed class EventFragmentReference
     public string Id { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
 }
+
+/// <summary>Ссылка на объект библиотеки или на целый каталог объектов.</summary>
+public sealed class ObjectReference
+{
+    public string Id { get; set; } = string.Empty;
+    public ObjectReferenceKind Kind { get; set; }
+}
