@@ -9,6 +9,9 @@ namespace EvvoVio.Core;
 /// </summary>
 public sealed class LooseStringDictionaryConverter : JsonConverter<Dictionary<string, string>>
 {
+    // Without this the serializer stores a JSON null itself and Read never sees it.
+    public override bool HandleNull => true;
+
     public override Dictionary<string, string> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         // Keys are case-insensitive, so a later key differing only in case overwrites the earlier
@@ -37,7 +40,7 @@ public sealed class LooseStringDictionaryConverter : JsonConverter<Dictionary<st
     public override void Write(Utf8JsonWriter writer, Dictionary<string, string> value, JsonSerializerOptions options)
     {
         writer.WriteStartObject();
-        foreach (var item in value) writer.WriteString(item.Key, item.Value);
+        foreach (var item in value ?? new()) writer.WriteString(item.Key, item.Value);
         writer.WriteEndObject();
     }
 }
@@ -47,6 +50,9 @@ public sealed class LooseStringDictionaryConverter : JsonConverter<Dictionary<st
 /// </summary>
 public sealed class LooseFilePartDictionaryConverter : JsonConverter<Dictionary<string, ProjectArchiveFilePart>>
 {
+    // Without this the serializer stores a JSON null itself and Read never sees it.
+    public override bool HandleNull => true;
+
     public override Dictionary<string, ProjectArchiveFilePart> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         var result = new Dictionary<string, ProjectArchiveFilePart>(StringComparer.OrdinalIgnoreCase);
@@ -74,7 +80,7 @@ public sealed class LooseFilePartDictionaryConverter : JsonConverter<Dictionary<
     public override void Write(Utf8JsonWriter writer, Dictionary<string, ProjectArchiveFilePart> value, JsonSerializerOptions options)
     {
         writer.WriteStartObject();
-        foreach (var item in value)
+        foreach (var item in value ?? new())
         {
             writer.WritePropertyName(item.Key);
             JsonSerializer.Serialize(writer, item.Value, options);

@@ -460,9 +460,9 @@ internal static class SearchFrames
     }
 
     /// <summary>200x100 grey frame with a 30x30 black square and a 15x15 red core, and a 24x24 template of the square.</summary>
-    public static (byte[] Frame, ObjectSearchSample Sample) SquareScene()
+    public static (byte[] Frame, ObjectSearchSample Sample) SquareScene(byte background = 128)
     {
-        var frame = Frame(200, 100, 128, 128, 128);
+        var frame = Frame(200, 100, background, background, background);
         Fill(frame, 200, SquareX, SquareY, 30, 30, 0, 0, 0);
         Fill(frame, 200, SquareX + 8, SquareY + 8, 15, 15, 220, 20, 20);
         var picture = Frame(30, 30, 0, 0, 0);
