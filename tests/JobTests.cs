@@ -284,8 +284,8 @@ public class JobTests
         Assert.Empty(added);
         Assert.StartsWith("Проект 0.0 МБ. Крупнее всего: ", ProjectSyncPack.OversizeMessage(source.Path, 10));
 
-        using var pack = JsonDocument.Parse("""
-            { "kind": "subudai-project-pack", "title": "Farm", "files": { "events/a.json": "e30=", "bad": 5 },
+        using var pack = JsonDocument.Parse($$"""
+            { "kind": "{{ProjectArchiveDocument.KindId}}", "title": "Farm", "files": { "events/a.json": "e30=", "bad": 5 },
               "fileParts": [] }
             """);
         Assert.True(ProjectArchiveDocument.TryParse(pack.RootElement, out var document));
@@ -294,8 +294,8 @@ public class JobTests
         Assert.Single(document.Files);
         Assert.Empty(document.FileParts);
 
-        using var eventPack = JsonDocument.Parse("""
-            { "Kind": "subudai-event-pack", "RootEventId": "e1", "Files": { "files/a.png": "AA==" } }
+        using var eventPack = JsonDocument.Parse($$"""
+            { "Kind": "{{EventArchiveDocument.KindId}}", "RootEventId": "e1", "Files": { "files/a.png": "AA==" } }
             """);
         Assert.True(EventArchiveDocument.TryParse(eventPack.RootElement, out var eventDocument));
         Assert.Equal("e1", eventDocument.RootEventId);

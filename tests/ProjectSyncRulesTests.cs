@@ -73,10 +73,10 @@ public class ProjectSyncRulesTests
 
     [Theory]
     [InlineData("""{ "Kind": "other-pack", "Files": { "a.json": "x" } }""", false)]
-    [InlineData("""{ "Kind": "subudai-project-pack" }""", false)]
-    [InlineData("""{ "kind": "SUBUDAI-PROJECT-PACK", "storage": "Disk" }""", true)]
-    [InlineData("""{ "Kind": "subudai-project-pack", "Manifest": [ { "Path": "a.json" } ], "Files": null }""", true)]
-    [InlineData("""[ "subudai-project-pack" ]""", false)]
+    [InlineData($$"""{ "Kind": "{{ProjectArchiveDocument.KindId}}" }""", false)]
+    [InlineData($$"""{ "kind": "{{ProjectArchiveDocument.KindId}}", "storage": "Disk" }""", true)]
+    [InlineData($$"""{ "Kind": "{{ProjectArchiveDocument.KindId}}", "Manifest": [ { "Path": "a.json" } ], "Files": null }""", true)]
+    [InlineData($$"""[ "{{ProjectArchiveDocument.KindId}}" ]""", false)]
     public void ProjectPack_NeedsKindAndFilesManifestOrDiskStorage(string json, bool expected)
     {
         using var doc = JsonDocument.Parse(json);
@@ -87,11 +87,11 @@ public class ProjectSyncRulesTests
     [Fact]
     public void EventPack_NeedsRootEventAndFiles()
     {
-        using var noFiles = JsonDocument.Parse("""{ "kind": "subudai-event-pack", "rootEventId": "e1", "files": [] }""");
+        using var noFiles = JsonDocument.Parse($$"""{ "kind": "{{EventArchiveDocument.KindId}}", "rootEventId": "e1", "files": [] }""");
         Assert.False(EventArchiveDocument.TryParse(noFiles.RootElement, out var document));
         Assert.Equal("", document.RootEventId);
 
-        using var scalar = JsonDocument.Parse("""{ "Kind": "subudai-event-pack", "RootEventId": "e1", "Files": 5 }""");
+        using var scalar = JsonDocument.Parse($$"""{ "Kind": "{{EventArchiveDocument.KindId}}", "RootEventId": "e1", "Files": 5 }""");
         Assert.Throws<JsonException>(() => EventArchiveDocument.TryParse(scalar.RootElement, out _));
     }
 
