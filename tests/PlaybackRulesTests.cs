@@ -17,6 +17,10 @@ public class PlaybackRulesTests
         WaitSpan.Apply(step, -10, 400);
         Assert.Equal((0, 400, 400), (step.DurationMinMs, step.DurationMaxMs, step.DurationMs));
         Assert.Equal(("Пауза 0–400 мс", "0–400"), (WaitSpan.Name(step), WaitSpan.Label(step)));
+
+        // The upper bound is drawn too: a 1–2 span gives both values.
+        var coin = new ScenarioStep { DurationMinMs = 1, DurationMaxMs = 2 };
+        Assert.Equal([1, 2], Enumerable.Range(0, 200).Select(_ => WaitSpan.ResolveMs(coin)).Distinct().Order());
     }
 
     [Fact]
@@ -33,6 +37,10 @@ public class PlaybackRulesTests
         Assert.InRange(stroke.distancePx, 40, 90);
         Assert.NotEqual(DragDirection.Random, stroke.direction);
         Assert.Equal("Свайп  случайно 40–90px от центр", DragStroke.Describe(random));
+
+        // Swapped bounds 41 and 40: both are drawn.
+        random.DragDistanceMinPx = 41;
+        Assert.Equal([40, 41], Enumerable.Range(0, 200).Select(_ => DragStroke.Resolve(random, 1000, 1000).distancePx).Distinct().Order());
     }
 
     [Fact]
