@@ -74,9 +74,8 @@ public static class DragStroke
 
     public static string Describe(ScenarioStep step)
     {
-        // Only a negative X is checked here, unlike Resolve, which also falls back when Y is
-        // negative; the label can differ from the played start point.
-        var place = step.UseScreenCenter || step.X < 0 ? "центр" : $"({step.X}, {step.Y})";
+        // The same fallback as Resolve, so the label names the played start point.
+        var place = step.UseScreenCenter || step.X < 0 || step.Y < 0 ? "центр" : $"({step.X}, {step.Y})";
         var dir = step.DragDirection switch
         {
             DragDirection.Up => "вверх",

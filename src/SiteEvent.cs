@@ -112,6 +112,8 @@ public static class EmptyFrameLayout
         if (skin is null) return null;
         // Relies on EmptyFrames being non-null, which Find finding a skin guarantees.
         evt.EmptyFrames.Remove(skin);
+        // The legacy field must not keep naming the removed file, which the caller deletes.
+        if (string.Equals(evt.EmptyFrameFile, skin.File, StringComparison.OrdinalIgnoreCase)) evt.EmptyFrameFile = string.Empty;
         SyncLegacyFile(evt);
         return skin.File;
     }
@@ -122,8 +124,8 @@ public static class EmptyFrameLayout
     public static bool Has(SiteEvent evt, string profileKey) => !string.IsNullOrWhiteSpace(FileFor(evt, profileKey));
 
     /// <summary>
-    /// With an empty list the legacy file is kept as is, so removing the last skin leaves
-    /// EmptyFrameFile unchanged.
+    /// With an empty list the legacy file is kept as is; Remove clears it first when it names
+    /// the removed skin's file.
     /// </summary>
     private static void SyncLegacyFile(SiteEvent evt) =>
         evt.EmptyFrameFile = evt.EmptyFrames is { Count: > 0 }

@@ -20,7 +20,8 @@ namespace EvvoVio.Core
             // A null or "null" JSON yields an empty map instead of null, so callers never
             // null-check the result.
             var map = JsonSerializer.Deserialize<SiteMap>(json, ScenarioJson.Options) ?? new SiteMap();
-            foreach (var page in map.Pages ?? new List<SitePage>())
+            map.Pages ??= new List<SitePage>();
+            foreach (var page in map.Pages)
             {
                 // Pages loaded from older files may lack a profile or lists; normalising here lets
                 // navigation and skins skip null checks.

@@ -22,7 +22,8 @@ public static class TextBankJson
         item.Emoji = string.IsNullOrWhiteSpace(item.Emoji) ? "💬" : item.Emoji;
         item.FolderId ??= string.Empty;
         item.Lines ??= [];
-        // Lines longer than 200 characters are cut to that length rather than dropped.
-        item.Lines = item.Lines.Select(line => line.Length <= 200 ? line : line[..200]).ToList();
+        // Lines longer than 200 characters after trimming are trimmed and cut to that length
+        // rather than dropped, as in UsableLines.
+        item.Lines = item.Lines.Select(line => line.Trim().Length <= TextBank.MaxPhraseLength ? line : line.Trim()[..TextBank.MaxPhraseLength]).ToList();
     }
 }

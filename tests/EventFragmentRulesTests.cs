@@ -31,7 +31,7 @@ public class EventFragmentRulesTests
         Assert.Single(evt.EmptyFrames);
         Assert.Equal("new.png", evt.EmptyFrameFile);
         Assert.Equal("new.png", EmptyFrameLayout.Remove(evt, "1080x2400"));
-        Assert.Equal("new.png", evt.EmptyFrameFile);
+        Assert.Empty(evt.EmptyFrameFile);
         Assert.Null(EmptyFrameLayout.Remove(evt, "1080x2400"));
     }
 

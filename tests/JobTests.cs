@@ -129,6 +129,9 @@ public class JobTests
         Assert.Equal("empty-a.png", again.EmptyFrameFile);
         Assert.Equal("empty-a.png", EmptyFrameLayout.Remove(again, "720x1600"));
         Assert.Equal("empty-b.png", again.EmptyFrameFile);
+        Assert.Equal("empty-b.png", EmptyFrameLayout.Remove(again, "1080x2400"));
+        Assert.False(EmptyFrameLayout.HasAny(again));
+        Assert.Empty(EventJson.Deserialize(EventJson.Serialize(again)).EmptyFrames);
     }
 
     [Fact]

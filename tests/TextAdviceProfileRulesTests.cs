@@ -12,7 +12,7 @@ public class TextBankRulesTests
         Assert.Equal([new string('a', 200), "short"], bank.UsableLines());
 
         var loaded = TextBankJson.Deserialize($$"""{ "Id": "", "Name": " ", "Emoji": "", "Lines": [ "  {{new string('b', 210)}}" ], "FolderId": null }""");
-        Assert.Equal("  " + new string('b', 198), loaded.Lines[0]);
+        Assert.Equal(new string('b', 200), loaded.Lines[0]);
         Assert.Equal(("Массив", "💬", "", 32), (loaded.Name, loaded.Emoji, loaded.FolderId, loaded.Id.Length));
     }
 }
