@@ -24,6 +24,10 @@ public static class TextBankJson
         item.Lines ??= [];
         // Lines longer than 200 characters after trimming are trimmed and cut to that length
         // rather than dropped, as in UsableLines.
-        item.Lines = item.Lines.Select(line => line.Trim().Length <= TextBank.MaxPhraseLength ? line : line.Trim()[..TextBank.MaxPhraseLength]).ToList();
+        item.Lines = item.Lines.Select(line =>
+        {
+            var trimmed = line.Trim();
+            return trimmed.Length <= TextBank.MaxPhraseLength ? line : trimmed[..TextBank.MaxPhraseLength];
+        }).ToList();
     }
 }
