@@ -51,11 +51,11 @@ public static class ObjectSearch
             var gw = mid ? 96 : 48;
             var gh = mid
                 ? Math.Clamp((int)Math.Round(gw / aspect), 16, 24)
-                : Math.Clamp((int)Math.Round(gw / aspect), 8, FloodKeptLimit);
+                : Math.Clamp((int)Math.Round(gw / aspect), 8, 20);
             return (gw, gh);
         }
         if (aspect <= 0.55)
-            return (Math.Clamp((int)Math.Round(48.0 * aspect), 8, FloodKeptLimit), 48);
+            return (Math.Clamp((int)Math.Round(48.0 * aspect), 8, 20), 48);
         if (Math.Max(width, height) >= 32)
             return (48, 48);
         return (24, 24);
@@ -216,10 +216,7 @@ public static class ObjectSearch
             // and only when some sample needs them.
             if (wantFine && fine is null)
             {
-                var fineScaled = Downsample(fullRgb, fullW, fullH, SearchMaxSideFine);
-                fine = fineScaled.rgb;
-                fw = fineScaled.w;
-                fh = fineScaled.h;
+                (fine, fw, fh) = Downsample(fullRgb, fullW, fullH, SearchMaxSideFine);
             }
             if (wantFine && fine is not null && changeFine is null && emptyRgb is not null && emptyRgb.Length > 0)
                 changeFine = BuildChangeMask(fine, ScaleRgb(emptyRgb, fullW, fullH, fw, fh), fw, fh, threshold: 22, ignorePale: ignorePale);
@@ -250,12 +247,12 @@ public static class ObjectSearch
                 snapped.Add(cand);
             }
 
-            // When a sample floods the screen, first keep only hits within 4 of the best diff,
-            // then cap at FloodKeptLimit by diff. Colour samples are exempt from both steps.
+            // When a sample floods the screen, first keep only hits within UniqueGap of the best
+            // diff, then cap at FloodKeptLimit by diff. Colour samples are exempt from both steps.
             if (!sample.ByColor && snapped.Count > FloodKeptLimit)
             {
                 var best = snapped.Min(item => item.Diff);
-                snapped.RemoveAll(item => item.Diff > best + 4.0);
+                snapped.RemoveAll(item => item.Diff > best + UniqueGap);
             }
             if (!sample.ByColor && snapped.Count > FloodKeptLimit)
                 snapped = snapped.OrderBy(item => item.Diff).Take(FloodKeptLimit).ToList();
@@ -346,10 +343,10 @@ public static class ObjectSearch
     {
         var raw = new List<ObjectHit>();
         var patchW = sample.ByColor
-            ? Math.Max(1, 1)
+            ? 1
             : Math.Clamp((int)Math.Round(sample.Width * (double)sw / Math.Max(1, fullW)), 3, sw);
         var patchH = sample.ByColor
-            ? Math.Max(1, 1)
+            ? 1
             : Math.Clamp((int)Math.Round(sample.Height * (double)sh / Math.Max(1, fullH)), 3, sh);
         var step = SlideStep(sample.ByColor, patchW, patchH, clip is not null && clip.W >= 8 && clip.H >= 8);
         // When no dead zone is given, it defaults to twice the sample size or size+32, whichever
@@ -382,7 +379,7 @@ public static class ObjectSearch
             ? Luma24(sample.TemplateRgb)
             : null;
         var tmplGrad = tmplY is not null ? Grad24(tmplY) : null;
-        var shapeY = tmplY is not null ? new float[24 * 24] : null;
+        var shapeY = tmplY is not null ? new float[TemplateMatcher.Size * TemplateMatcher.Size] : null;
         var aborted = false;
 
         void Consider(int x, int y, double diff)
@@ -437,8 +434,8 @@ public static class ObjectSearch
                         return raw;
                     if (!PassesColorHint(sample, screen, sw, sh, x, y, patchW, patchH))
                         continue;
-                    var gw = sample.GridW > 0 ? sample.GridW : 24;
-                    var gh = sample.GridH > 0 ? sample.GridH : 24;
+                    var gw = sample.GridW > 0 ? sample.GridW : TemplateMatcher.Size;
+                    var gh = sample.GridH > 0 ? sample.GridH : TemplateMatcher.Size;
                     diff = MaePatch(screen, sw, sh, x, y, patchW, patchH, sample.TemplateRgb, sample.Mask, gw, gh, ignorePale);
                 }
                 Consider(x, y, diff);
@@ -449,8 +446,8 @@ public static class ObjectSearch
 
         // The shape retry runs only when the template scan found nothing, a mask is present, and
         // the grid is 24x24, because Luma24, Grad24 and ShapePatch assume 24x24 cells.
-        var canRetryShape = (sample.GridW <= 0 || sample.GridW == 24) &&
-            (sample.GridH <= 0 || sample.GridH == 24);
+        var canRetryShape = (sample.GridW <= 0 || sample.GridW == TemplateMatcher.Size) &&
+            (sample.GridH <= 0 || sample.GridH == TemplateMatcher.Size);
         if (raw.Count == 0 && canRetryShape && tmplY is not null && tmplGrad is not null && shapeY is not null &&
             sample.Mask is { } shapeMask)
         {
@@ -580,19 +577,17 @@ public static class ObjectSearch
     private static double MaePatch(byte[] screen, int sw, int sh, int x, int y, int pw, int ph, byte[] tmpl, byte[] mask, int tw, int th, bool ignorePale = false)
     {
         if (tw <= 0)
-            tw = 24;
+            tw = TemplateMatcher.Size;
         if (th <= 0)
-            th = 24;
+            th = TemplateMatcher.Size;
         x = Math.Clamp(x, 0, Math.Max(0, sw - pw));
         y = Math.Clamp(y, 0, Math.Max(0, sh - ph));
-        double wSum = 0;
-        double wSum2 = 0;
-        double s1 = 0;
-        double s2 = 0;
-        double scoreR = 0;
-        double wR = 0;
-        double scoreB = 0;
-        double wB = 0;
+        double scoreSum = 0;
+        double weightSum = 0;
+        double iconScore = 0;
+        double iconWeight = 0;
+        double textScore = 0;
+        double textWeight = 0;
         var wideRow = TemplateMatcher.IsWideRowGrid(tw, th);
         var iconCols = wideRow ? TemplateMatcher.WideRowIconColumns(tw) : tw;
         var useMask = mask is { Length: > 0 } && mask.Length >= tw * th;
@@ -652,19 +647,19 @@ public static class ObjectSearch
                 {
                     if (tx < iconCols)
                     {
-                        scoreR += score;
-                        wR += wp;
+                        iconScore += score;
+                        iconWeight += wp;
                     }
                     else
                     {
-                        scoreB += score;
-                        wB += wp;
+                        textScore += score;
+                        textWeight += wp;
                     }
                 }
                 else
                 {
-                    s1 += score;
-                    s2 += wp;
+                    scoreSum += score;
+                    weightSum += wp;
                 }
             }
         }
@@ -672,18 +667,18 @@ public static class ObjectSearch
         {
             // Wide-row grids score the icon columns and the remaining columns separately. A part
             // with weight under 8 scores as 255, the worst value.
-            var sR = wR < 8.0 ? 255.0 : scoreR / (wR * 3.0);
-            var sB = wB < 8.0 ? 255.0 : scoreB / (wB * 3.0);
-            return TemplateMatcher.CombineWideRowMae(sR, wR, sB, wB);
+            var iconMae = iconWeight < 8.0 ? 255.0 : iconScore / (iconWeight * 3.0);
+            var textMae = textWeight < 8.0 ? 255.0 : textScore / (textWeight * 3.0);
+            return TemplateMatcher.CombineWideRowMae(iconMae, iconWeight, textMae, textWeight);
         }
         // Fewer than 16 weight units counts as no match; otherwise the weighted mean absolute
         // error per channel, on the 0..255 scale.
-        return s2 < 16.0 ? 255.0 : s1 / (s2 * 3.0);
+        return weightSum < 16.0 ? 255.0 : scoreSum / (weightSum * 3.0);
     }
 
     private static double ShapePatch(byte[] screen, int sw, int sh, int x, int y, int pw, int ph, float[] tmplY, float[] tmplG, byte[] mask, float[] screenY, bool ignorePale = false)
     {
-        var grid = 24;
+        var grid = TemplateMatcher.Size;
         var cells = grid * grid;
         x = Math.Clamp(x, 0, Math.Max(0, sw - pw));
         y = Math.Clamp(y, 0, Math.Max(0, sh - ph));
@@ -772,7 +767,7 @@ public static class ObjectSearch
 
     private static float[] Luma24(byte[] rgb)
     {
-        var g = 24;
+        var g = TemplateMatcher.Size;
         var cells = g * g;
         var y = new float[cells];
         for (var i = 0; i < cells; i++)
@@ -788,7 +783,7 @@ public static class ObjectSearch
 
     private static float[] Grad24(float[] y)
     {
-        var g = 24;
+        var g = TemplateMatcher.Size;
         var grad = new float[g * g];
         for (var ty = 0; ty < g - 1; ty++)
         {
