@@ -39,8 +39,8 @@ public static class EventJson
         // Exclusions narrower or shorter than 8 pixels are dropped and at most 12 are kept. This
         // rule is the same as the one for fragment skins.
         evt.ExcludeRects = evt.ExcludeRects.Where(rect => rect is not null && rect.W >= 8 && rect.H >= 8).Take(12).ToList();
-        if (evt.Samples.Count > 6)
-            evt.Samples = evt.Samples.Take(6).ToList();
+        if (evt.Samples.Count > SiteEvent.MaxSamples)
+            evt.Samples = evt.Samples.Take(SiteEvent.MaxSamples).ToList();
         foreach (var sample in evt.Samples)
         {
             sample.Rect ??= new SiteRect();

@@ -69,8 +69,7 @@ public sealed class LooseFilePartDictionaryConverter : JsonConverter<Dictionary<
             {
                 // Deserializing with the same options lets nested parts use any converters
                 // registered there.
-                var part = JsonSerializer.Deserialize<ProjectArchiveFilePart>(ref reader, options) ?? new();
-                result[name] = part;
+                result[name] = JsonSerializer.Deserialize<ProjectArchiveFilePart>(ref reader, options) ?? new();
             }
             else reader.Skip();
         }

@@ -35,11 +35,11 @@ public static class ObjectProfileRepair
         // the next becomes tablet.
         var sorted = copies.OrderBy(Area).ToList();
         var small = sorted[0];
-        var bigTrio = sorted.Skip(1).OrderByDescending(item => item.PatchW).ToList();
+        var larger = sorted.Skip(1).OrderByDescending(item => item.PatchW).ToList();
         var result = new List<(string, string)> { (small.Id, StampKey) };
-        if (bigTrio.Count > 0) result.Add((bigTrio[0].Id, WideKey));
-        if (bigTrio.Count > 1) result.Add((bigTrio[1].Id, TabletKey));
-        foreach (var extra in bigTrio.Skip(2))
+        if (larger.Count > 0) result.Add((larger[0].Id, WideKey));
+        if (larger.Count > 1) result.Add((larger[1].Id, TabletKey));
+        foreach (var extra in larger.Skip(2))
         {
             // Returning the current key keeps every copy in the result, so callers see a full
             // assignment.

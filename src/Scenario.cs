@@ -373,7 +373,7 @@ public sealed class ScenarioStep
                 ScenarioStepType.EventTap =>
                     $"Найденные  ({Children.Count} внутри)",
                 ScenarioStepType.EventTapNearest =>
-                    UseScreenCenter ? $"Ближайший  · центр" : $"Ближайший  · ({X}, {Y})",
+                    UseScreenCenter ? "Ближайший  · центр" : $"Ближайший  · ({X}, {Y})",
                 ScenarioStepType.Return =>
                     "Возврат — конец круга",
                 ScenarioStepType.NumberPick =>
@@ -408,15 +408,15 @@ public sealed class ScenarioStep
     {
         var mode = step.TextPickMode == TextPickMode.Random ? "случайно" : "последовательно";
         if (string.IsNullOrWhiteSpace(step.Name) || step.Name == "Текст из массива")
-            return "Текст из массива" + $"  · {mode}";
-        return $"«{step.Name}»" + $"  · {mode}";
+            return $"Текст из массива  · {mode}";
+        return $"«{step.Name}»  · {mode}";
     }
 
     static string FormatRandomTap(ScenarioStep step)
     {
         var count = step.TapPoints?.Count ?? 0;
         var points = count == 0
-            ? $"Касание рандом  · {"нет точек"}"
+            ? "Касание рандом  · нет точек"
             : $"Касание рандом  · {count} {CountWord(count, "точка", "точки", "точек")}";
         return points + TapChance.Suffix(step);
     }

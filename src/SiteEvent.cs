@@ -160,7 +160,7 @@ public sealed class EventArchiveDocument
         return true;
     }
 
-    public string Kind { get; set; } = "subudai-event-pack";
+    public string Kind { get; set; } = KindId;
     public int Version { get; set; } = 1;
     public string RootEventId { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
